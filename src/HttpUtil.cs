@@ -124,11 +124,12 @@ namespace DalveVik
             // fill and stall the process.
             var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = enc ?? Encoding.UTF8, StandardErrorEncoding = enc ?? Encoding.UTF8 };
             var sb = new StringBuilder();
+            var chiusi = new CountdownEvent(2);
             using (var p = new Process { StartInfo = psi })
             {
                 DataReceivedEventHandler h = delegate (object s, DataReceivedEventArgs e)
                 {
-                    if (e.Data == null) return;
+                    if (e.Data == null) { chiusi.Signal(); return; }
                     lock (sb) sb.AppendLine(e.Data);
                     if (l != null) l.Riga(e.Data);
                 };
@@ -142,9 +143,9 @@ namespace DalveVik
                 {
                     if (DateTime.Now > fine || (l != null && l.Annulla)) { try { p.Kill(); } catch { } break; }
                 }
-                // Short wait after exit lets the asynchronous readers flush their last lines
-                // before the text is read.
-                try { p.WaitForExit(2000); } catch { }
+                // WaitForExit with a timeout does not wait for the asynchronous readers: up to 2 s
+                // more for both pipes to end, so their last lines are in before the text is read.
+                try { p.WaitForExit(2000); chiusi.Wait(2000); } catch { }
             }
             lock (sb) return sb.ToString();
         }

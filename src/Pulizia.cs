@@ -19,20 +19,6 @@ namespace DalveVik {
    *     pulitura Automatica salta di default.
    */
 
-  public class Voce {
-    public string Id, Gruppo, Nome, Desc;
-    public bool Admin, Predef, ChiusoServe;
-    public string[] Processi = new string[0];                 // nomi dei .exe del programma
-    public List<Bersaglio> Bersagli = new List<Bersaglio>();  // file da cancellare
-    public Func<long[]> AnalisiSpeciale, PuliziaSpeciale; // [byte, elementi]
-  }
-  public struct Bersaglio {
-    public string Dir, Filtro;
-    public bool Sotto;                 // includi le sottocartelle
-    public double OreMin;              // 0 = tutti
-    public Bersaglio(string d, string f, bool s, double o) { Dir=d; Filtro=f; Sotto=s; OreMin=o; }
-  }
-
   public static class Pulizia {
     static List<Voce> cache;
 

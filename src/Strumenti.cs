@@ -119,12 +119,14 @@ namespace DalveVik
             // minKb of zero or less is raised to 1 KB, so empty files are never grouped as
             // duplicates.
             long minB = Math.Max(1, minKb) * 1024;
+            // GetFolderPath gives "" when it has no Windows folder, and every path starts with "".
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             while (pila.Count > 0 && !l.Annulla)
             {
                 string dir = pila.Pop();
                 // The recycle bin and the Windows folder are left out of the search entirely,
                 // along with everything under them.
-                if (dir.IndexOf("\\$Recycle.Bin", StringComparison.OrdinalIgnoreCase) >= 0 || dir.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase)) continue;
+                if (dir.IndexOf("\\$Recycle.Bin", StringComparison.OrdinalIgnoreCase) >= 0 || (win != "" && dir.StartsWith(win, StringComparison.OrdinalIgnoreCase))) continue;
                 try
                 {
                     foreach (var f in new DirectoryInfo(dir).GetFiles())
