@@ -33,7 +33,9 @@ namespace DalveVik
         public static object Processi()
         {
             int io = Process.GetCurrentProcess().Id;
-            return Process.GetProcesses().Where(p => p.Id != io && p.Id > 4).GroupBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
+            // Un processo che finisce mentre si legge non ha più nome: resta fuori.
+            Func<Process, string> nome = p => { try { return p.ProcessName; } catch { return null; } };
+            return Process.GetProcesses().Where(p => p.Id != io && p.Id > 4 && nome(p) != null).GroupBy(nome, StringComparer.OrdinalIgnoreCase)
                 .Select(g =>
                 {
                     string exe = "";
