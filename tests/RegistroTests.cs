@@ -12,7 +12,7 @@ namespace DalveVik.Tests
         const string MUI = @"Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\MuiCache";
 
         [Fact]
-        public void IlCommandoEstraeIlFileDelProgramma()
+        public void IlComandoDaIlFileDelProgramma()
         {
             string dir = Aiuto.Cartella("percorsi");
             System.Environment.SetEnvironmentVariable("CARTELLA_PROVA", dir);
@@ -24,7 +24,7 @@ namespace DalveVik.Tests
         }
 
         [Fact]
-        public void LeVociChepuntanoAFileSpaririSiTrovanoESiTolgonoConCopiaReg()
+        public void LeVociCheNonTrovanoIlFileSiTolgonoConCopiaReg()
         {
             string dir = Aiuto.Cartella("registro");
             string c = Aiuto.File_(Path.Combine(dir, "c'è.exe"), 10);
