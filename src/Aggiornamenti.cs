@@ -12,7 +12,7 @@ namespace DalveVik
     /// </summary>
     public static class Aggiornamenti
     {
-        private const string ACCETTA = " --accept-source-agreements --disable-interactivity";
+        public const string ACCETTA = " --accept-source-agreements --disable-interactivity";
 
         public static string Winget(string args, int timeoutMs, Lavoro l)
         {
@@ -20,10 +20,13 @@ namespace DalveVik
             catch (Win32Exception) { throw new Exception("winget non trovato: installa \"Programma di installazione app\" dal Microsoft Store"); }
         }
 
+        // La tabella di "winget upgrade": una riga [nome, id, versione, disponibile] per programma.
+        private static List<string[]> Disponibili(Lavoro l) { return Tabella(Winget("upgrade" + ACCETTA, 300000, l)); }
+
         public static void Lista(Lavoro l)
         {
             l.Msg = "Cerco gli aggiornamenti…";
-            var lista = Tabella(Winget("upgrade" + ACCETTA, 300000, l));
+            var lista = Disponibili(l);
             l.Msg = lista.Count + " aggiornamenti disponibili";
             l.Risultato = lista.Select(r => new { nome = r[0], id = r[1], versione = r[2], disponibile = r[3] }).ToList();
         }
@@ -31,7 +34,7 @@ namespace DalveVik
         public static void Installa(Lavoro l, List<string> ids)
         {
             // L'esito si legge dalla lista: aggiornato chi c'era prima e dopo non c'è più.
-            var prima = Tabella(Winget("upgrade" + ACCETTA, 300000, l)).Select(r => r[1]).ToList();
+            var prima = Disponibili(l).Select(r => r[1]).ToList();
             int fatti = 0;
             foreach (string id0 in ids)
             {
@@ -43,7 +46,7 @@ namespace DalveVik
                 fatti++;
             }
             l.Msg = "Controllo…";
-            var rimasti = Tabella(Winget("upgrade" + ACCETTA, 300000, l)).Select(r => r[1]).ToList();
+            var rimasti = Disponibili(l).Select(r => r[1]).ToList();
             var esiti = ids.Select(i => new { id = i, ok = prima.Contains(i.Replace("\"", "")) && !rimasti.Contains(i.Replace("\"", "")) }).ToList();
             l.Msg = esiti.Count(e => e.ok) + " di " + ids.Count + " aggiornati" + (l.Annulla ? " (annullato)" : "");
             App.Log("Aggiornamenti: " + l.Msg);

@@ -75,7 +75,7 @@ namespace DalveVik
         public static void Installa(Lavoro l)
         {
             l.Msg = "Installo gli strumenti Android (platform-tools)…";
-            Aggiornamenti.Winget("install --id Google.PlatformTools -e --silent --accept-package-agreements --accept-source-agreements --disable-interactivity", 900000, l);
+            Aggiornamenti.Winget("install --id Google.PlatformTools -e --silent --accept-package-agreements" + Aggiornamenti.ACCETTA, 900000, l);
             string adb = Adb();
             if (adb == null) throw new Exception("Installazione non riuscita: adb non trovato");
             App.Log("Telefono: adb installato in " + adb);
