@@ -507,10 +507,10 @@ namespace DalveVik
                     {
                         try
                         {
-                            // Version folder names are sorted descending as plain strings, and the
-                            // first one is taken.
+                            // Version folders ("1.10.0_0") are sorted descending by version number,
+                            // and the first one is taken.
                             string versione = Directory.GetDirectories(extDir)
-                                .OrderByDescending(x => x).FirstOrDefault();
+                                .OrderByDescending(x => { Version v; return Version.TryParse(Path.GetFileName(x).Split('_')[0], out v) ? v : new Version(); }).FirstOrDefault();
                             if (versione == null) continue;
                             var man = App.Json.Deserialize<Dictionary<string, object>>(
                                 File.ReadAllText(Path.Combine(versione, "manifest.json")));

@@ -88,9 +88,12 @@ namespace DalveVik
             {
                 if (d == null)
                 {
-                    // An unreadable or corrupt settings file is treated as empty instead of
-                    // stopping the program.
-                    try { d = File.Exists(File_) ? App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_)) : null; } catch { d = null; }
+                    // A corrupt settings file is treated as empty instead of stopping the program;
+                    // one that cannot be read just now (locked) gives an empty table that is not
+                    // kept, so it is read again next time and a save does not overwrite it.
+                    try { d = File.Exists(File_) ? App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_)) : null; }
+                    catch (IOException) { return new Dictionary<string, object>(); }
+                    catch { d = null; }
                     if (d == null) d = new Dictionary<string, object>();
                 }
                 return d;
@@ -102,9 +105,13 @@ namespace DalveVik
         {
             lock (lk)
             {
-                Tutte()[k] = v;
-                // The whole dictionary is rewritten under the lock; write errors are ignored, so
-                // the value stays only in memory until the next successful save.
+                var n = new Dictionary<string, object>(Tutte());
+                n[k] = v;
+                // Nothing is saved while the file cannot be read. A new table replaces the old
+                // one, so a reader outside the lock never sees it change; write errors are
+                // ignored, so the value stays only in memory until the next successful save.
+                if (d == null) return;
+                d = n;
                 try { File.WriteAllText(File_, App.Json.Serialize(d)); } catch { }
             }
         }
