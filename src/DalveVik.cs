@@ -100,7 +100,7 @@ namespace DalveVik
                 }
                 // il token entra nella pagina solo a questo punto
                 string h = pagina.Replace("<!--MIBEVO-BOOT-->",
-                    "<script>window.MIBEVO_LOCALE={t:'" + App.Token + "',v:'1.0.1'};</script>");
+                    "<script>window.MIBEVO_LOCALE={t:'" + App.Token + "',v:'" + App.Versione + "'};</script>");
                 Invia(c, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(h));
                 return;
             }
@@ -179,7 +179,7 @@ namespace DalveVik
                     return new
                     {
                         admin = App.IsAdmin(),
-                        ver = "1.0.1",
+                        ver = App.Versione,
                         pc = Environment.MachineName,
                         utente = Environment.UserName,
                         os = Sistema.NomeOs(),
