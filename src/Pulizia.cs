@@ -285,7 +285,7 @@ namespace DalveVik {
       if (!Directory.Exists(b.Dir)) yield break;
       // OreMin is subtracted from now, so with OreMin = 24 at 10:00 today the limit is 10:00
       // yesterday. A file written after that time is skipped, and OreMin = 0 disables the age
-      // check on line 281.
+      // check below.
       DateTime lim = DateTime.Now.AddHours(-b.OreMin);
       var stack = new Stack<string>(); stack.Push(b.Dir);
       while (stack.Count > 0) {
@@ -337,10 +337,7 @@ namespace DalveVik {
     // Analisi: calcola quanto si libera senza cancellare nulla.
     public static object Analizza(List<string> ids) { return Lavora(ids, false); }
     // Pulizia vera.
-    public static object Esegui(List<string> ids) {
-      var r = Lavora(ids, true);
-      return r;
-    }
+    public static object Esegui(List<string> ids) { return Lavora(ids, true); }
 
     static object Lavora(List<string> ids, bool pulisci) {
       bool admin = App.IsAdmin();
@@ -396,8 +393,7 @@ namespace DalveVik {
         App.Log("Pulizia: liberati " + tot + " byte, " + totEl + " elementi");
       }
       // restituiamo i totali anche al chiamante
-      var risultato = new { voci = voci, liberato = tot, elementi = totEl };
-      return risultato;
+      return new { voci = voci, liberato = tot, elementi = totEl };
     }
 
     // Browser attualmente in esecuzione (sono quelli che ostacolano la pulizia)
