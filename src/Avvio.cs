@@ -165,7 +165,7 @@ namespace DalveVik
                                     Id = "run|" + r.id + "|" + nome,
                                     Tipo = "run", Nome = nome, Comando = comando,
                                     Posizione = r.pos,
-                                    File_ = file,
+                                    File = file,
                                     Editore = Editore(file),
                                     Attivo = LeggiApprovato(stato, r.appr, nome),
                                     Admin = r.id != "HKCU"
@@ -211,7 +211,7 @@ namespace DalveVik
                             Tipo = "cartella", Nome = Path.GetFileNameWithoutExtension(nome),
                             Comando = comando,
                             Posizione = "Cartella Esecuzione automatica",
-                            File_ = file,
+                            File = file,
                             Editore = Editore(file),
                             Attivo = LeggiApprovato(stato, "StartupFolder", nome),
                             Admin = c.id == "comune"
@@ -280,7 +280,7 @@ namespace DalveVik
                                 Tipo = "attivita", Nome = (string)attivita.Name,
                                 Comando = comando.Trim(),
                                 Posizione = dove,
-                                File_ = file,
+                                File = file,
                                 Editore = editore != "" ? editore : autore,
                                 Attivo = (bool)attivita.Enabled,
                                 Admin = true
@@ -318,7 +318,7 @@ namespace DalveVik
                             Comando = path,
                             Posizione = (Convert.ToString(o["State"]) == "Running" ? "In esecuzione" : "Fermo")
                                         + " · avvio " + (mode == "Auto" ? "automatico" : "manuale"),
-                            File_ = exe,
+                            File = exe,
                             Editore = editore,
                             Attivo = mode == "Auto",
                             Admin = true
@@ -343,7 +343,7 @@ namespace DalveVik
                 {
                     id = e.Id, tipo = e.Tipo, nome = e.Nome, comando = e.Comando,
                     posizione = e.Posizione, editore = e.Editore,
-                    attivo = e.Attivo, admin = e.Admin, file = e.File_
+                    attivo = e.Attivo, admin = e.Admin, file = e.File
                 })
                 .ToList();
         }
@@ -605,7 +605,7 @@ namespace DalveVik
             public string Comando;
             public string Posizione;
             public string Editore;
-            public string File_;
+            public string File;
             public bool Attivo;
             public bool Admin;
         }

@@ -81,7 +81,7 @@ namespace DalveVik
     {
         static readonly object lk = new object();
         static Dictionary<string, object> d;
-        static string File_ { get { return Path.Combine(App.DirDati, "impostazioni.json"); } }
+        static string Percorso { get { return Path.Combine(App.DirDati, "impostazioni.json"); } }
         public static Dictionary<string, object> Tutte()
         {
             lock (lk)
@@ -91,7 +91,7 @@ namespace DalveVik
                     // A corrupt settings file is treated as empty instead of stopping the program;
                     // one that cannot be read just now (locked) gives an empty table that is not
                     // kept, so it is read again next time and a save does not overwrite it.
-                    try { d = File.Exists(File_) ? App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_)) : null; }
+                    try { d = File.Exists(Percorso) ? App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Percorso)) : null; }
                     catch (IOException) { return new Dictionary<string, object>(); }
                     catch { d = null; }
                     if (d == null) d = new Dictionary<string, object>();
@@ -112,7 +112,7 @@ namespace DalveVik
                 // ignored, so the value stays only in memory until the next successful save.
                 if (d == null) return;
                 d = n;
-                try { File.WriteAllText(File_, App.Json.Serialize(d)); } catch { }
+                try { File.WriteAllText(Percorso, App.Json.Serialize(d)); } catch { }
             }
         }
     }

@@ -215,9 +215,9 @@ namespace DalveVik
             {
                 string radice = Path.Combine(drv.Name, "$Recycle.Bin", sid);
                 if (!Directory.Exists(radice)) continue;
-                string[] i2;
-                try { i2 = Directory.GetFiles(radice, "$I*"); } catch { continue; }
-                foreach (var f in i2)
+                string[] fileI;
+                try { fileI = Directory.GetFiles(radice, "$I*"); } catch { continue; }
+                foreach (var f in fileI)
                 {
                     try
                     {

@@ -50,11 +50,11 @@ namespace DalveVik.Tests
             return Directory.CreateDirectory(d).FullName;
         }
 
-        public static string File_(string path, int byte_, DateTime? quando = null)
+        public static string CreaFile(string path, int dimensione, DateTime? quando = null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var b = new byte[byte_];
-            new Random(byte_).NextBytes(b);
+            var b = new byte[dimensione];
+            new Random(dimensione).NextBytes(b);
             File.WriteAllBytes(path, b);
             if (quando != null) File.SetLastWriteTime(path, quando.Value);
             return path;

@@ -14,7 +14,7 @@ namespace DalveVik.Tests
         [Fact]
         public void UnaVoceRunSiElencaColSuoFileESiEliminaConCopia()
         {
-            string exe = Aiuto.File_(Path.Combine(Aiuto.Cartella("avvio"), "Prova App", "prova.exe"), 10);
+            string exe = Aiuto.CreaFile(Path.Combine(Aiuto.Cartella("avvio"), "Prova App", "prova.exe"), 10);
             using (var k = Registry.CurrentUser.CreateSubKey(RUN)) k.SetValue("ProvaAvvio", "\"" + exe + "\" -min");
             var voce = Aiuto.L(Aiuto.Chiama("avvio/lista")).Single(v => (string)v["id"] == "run|HKCU|ProvaAvvio");
             Assert.Equal(exe, voce["file"]);

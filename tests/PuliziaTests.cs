@@ -13,9 +13,9 @@ namespace DalveVik.Tests
         public void AnalisiEPuliziaTolgonoIFileVecchiTranneGliEsclusi()
         {
             string dir = Aiuto.Cartella("pulizia");
-            string vecchio = Aiuto.File_(Path.Combine(dir, "sotto", "vecchio.tmp"), 1000, DateTime.Now.AddDays(-3));
-            string nuovo = Aiuto.File_(Path.Combine(dir, "nuovo.tmp"), 1000);
-            string escluso = Aiuto.File_(Path.Combine(dir, "tieni", "escluso.tmp"), 1000, DateTime.Now.AddDays(-3));
+            string vecchio = Aiuto.CreaFile(Path.Combine(dir, "sotto", "vecchio.tmp"), 1000, DateTime.Now.AddDays(-3));
+            string nuovo = Aiuto.CreaFile(Path.Combine(dir, "nuovo.tmp"), 1000);
+            string escluso = Aiuto.CreaFile(Path.Combine(dir, "tieni", "escluso.tmp"), 1000, DateTime.Now.AddDays(-3));
             Aiuto.Chiama("impostazioni/salva", new { chiave = "escludi", valore = new[] { Path.Combine(dir, "tieni") } });
             try
             {

@@ -27,7 +27,7 @@ namespace DalveVik.Tests
         public void LeVociCheNonTrovanoIlFileSiTolgonoConCopiaReg()
         {
             string dir = Aiuto.Cartella("registro");
-            string c = Aiuto.File_(Path.Combine(dir, "c'è.exe"), 10);
+            string c = Aiuto.CreaFile(Path.Combine(dir, "c'è.exe"), 10);
             using (var k = Registry.CurrentUser.CreateSubKey(APP + @"\sparito.exe")) { k.SetValue("", Path.Combine(dir, "sparito.exe")); k.SetValue("Path", dir); }
             using (var k = Registry.CurrentUser.CreateSubKey(APP + @"\presente.exe")) k.SetValue("", c);
             using (var k = Registry.CurrentUser.CreateSubKey(MUI)) { k.SetValue(Path.Combine(dir, "vecchio.exe") + ".FriendlyAppName", "Vecchio"); k.SetValue(c + ".FriendlyAppName", "C"); }

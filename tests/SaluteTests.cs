@@ -12,7 +12,7 @@ namespace DalveVik.Tests
         public void IlControlloTrovaFileERegistroEIlRimedioLiToglie()
         {
             string dir = Aiuto.Cartella("salute");
-            string vecchio = Aiuto.File_(Path.Combine(dir, "vecchio.tmp"), 4000, DateTime.Now.AddDays(-2));
+            string vecchio = Aiuto.CreaFile(Path.Combine(dir, "vecchio.tmp"), 4000, DateTime.Now.AddDays(-2));
             const string APP = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\salute-sparito.exe";
             using (var k = Registry.CurrentUser.CreateSubKey(APP)) k.SetValue("", Path.Combine(dir, "sparito.exe"));
             var aree = Aiuto.L(Aiuto.O("salute", new { ids = new[] { "win_temp" } })["aree"]).ToDictionary(a => (string)a["id"]);

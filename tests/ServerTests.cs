@@ -55,8 +55,8 @@ namespace DalveVik.Tests
         public void AutoPulisceLaSelezioneSalvataEEsceSenzaFinestra()
         {
             string dir = Aiuto.Cartella("auto");
-            string vecchio = Aiuto.File_(Path.Combine(dir, "vecchio.tmp"), 100, DateTime.Now.AddDays(-3));
-            string nuovo = Aiuto.File_(Path.Combine(dir, "nuovo.tmp"), 100);
+            string vecchio = Aiuto.CreaFile(Path.Combine(dir, "vecchio.tmp"), 100, DateTime.Now.AddDays(-3));
+            string nuovo = Aiuto.CreaFile(Path.Combine(dir, "nuovo.tmp"), 100);
             Directory.CreateDirectory(App.DirDati);
             Imp.Scrivi("selezione", new[] { "win_temp" });
             var env = new ProcessStartInfo("mono", "\"" + typeof(App).Assembly.Location + "\" /auto") { UseShellExecute = false };

@@ -13,9 +13,9 @@ namespace DalveVik.Tests
         public void LAnalisiDelDiscoContaPerCategoriaEPerTaglia()
         {
             string dir = Aiuto.Cartella("disco");
-            Aiuto.File_(Path.Combine(dir, "foto", "a.jpg"), 2000);
-            Aiuto.File_(Path.Combine(dir, "musica", "b.mp3"), 3000);
-            Aiuto.File_(Path.Combine(dir, "c.xyz"), 500);
+            Aiuto.CreaFile(Path.Combine(dir, "foto", "a.jpg"), 2000);
+            Aiuto.CreaFile(Path.Combine(dir, "musica", "b.mp3"), 3000);
+            Aiuto.CreaFile(Path.Combine(dir, "c.xyz"), 500);
             Assert.NotEmpty((object[])Aiuto.Chiama("disco/unita"));
             var r = (System.Collections.Generic.Dictionary<string, object>)Aiuto.Ok("disco/analizza", new { path = dir })["ris"];
             Assert.Equal(5500, Convert.ToInt64(r["totale"]));
@@ -30,13 +30,13 @@ namespace DalveVik.Tests
         public void IDuplicatiSonoFileUgualiNonSoloDellaStessaTagliaEFinisconoNelCestino()
         {
             string dir = Aiuto.Cartella("duplicati");
-            string x1 = Aiuto.File_(Path.Combine(dir, "x1.bin"), 200 * 1024);
+            string x1 = Aiuto.CreaFile(Path.Combine(dir, "x1.bin"), 200 * 1024);
             string x2 = Path.Combine(dir, "sotto", "x2.bin");
             Directory.CreateDirectory(Path.GetDirectoryName(x2));
             File.Copy(x1, x2);
             var y = new byte[200 * 1024];
             File.WriteAllBytes(Path.Combine(dir, "y.bin"), y);
-            Aiuto.File_(Path.Combine(dir, "p1.bin"), 1024);
+            Aiuto.CreaFile(Path.Combine(dir, "p1.bin"), 1024);
             File.Copy(Path.Combine(dir, "p1.bin"), Path.Combine(dir, "p2.bin"));
             var r = (System.Collections.Generic.Dictionary<string, object>)Aiuto.Ok("duplicati/cerca", new { path = dir, minkb = 100 })["ris"];
             var gruppo = Aiuto.L(r["gruppi"]).Single();
@@ -52,7 +52,7 @@ namespace DalveVik.Tests
             string dir = Aiuto.Cartella("cestino");
             string cestino = Directory.CreateDirectory(Path.Combine(dir, "$Recycle.Bin", "S-1-5-21-1")).FullName;
             string origine = Path.Combine(dir, "Documenti", "lettera.txt");
-            Aiuto.File_(origine, 10);
+            Aiuto.CreaFile(origine, 10);
             File.WriteAllText(Path.Combine(cestino, "$RABC123.txt"), "contenuto");
             var i = new MemoryStream();
             var w = new BinaryWriter(i);
@@ -100,7 +100,7 @@ namespace DalveVik.Tests
         [Fact]
         public void MostraApreIlFileInEsplora()
         {
-            string f = Aiuto.File_(Path.Combine(Aiuto.Cartella("mostra"), "a.txt"), 5);
+            string f = Aiuto.CreaFile(Path.Combine(Aiuto.Cartella("mostra"), "a.txt"), 5);
             Aiuto.Chiama("mostra", new { path = f });
             Assert.Contains("seleziona " + f, Aiuto.Leggi(Path.Combine(Aiuto.Home, ".explorer", "aperti")));
         }

@@ -16,10 +16,10 @@ namespace DalveVik.Tests
         {
             if (Telefono.Adb() == null) Aiuto.Ok("telefono/installa-strumenti");
             if (Directory.Exists(tel)) Directory.Delete(tel, true);
-            Aiuto.File_(Path.Combine(tel, "sdcard", "DCIM", "vacanze al mare.mp4"), 3 * 1048576);
-            Aiuto.File_(Path.Combine(tel, "sdcard", "DCIM", "piccola.jpg"), 1000);
-            Aiuto.File_(Path.Combine(tel, "sdcard", "Download", "manuale.pdf"), 2 * 1048576);
-            Aiuto.File_(Path.Combine(tel, "sdcard", "Android", "data", "com.esempio.app", "cache", "c.bin"), 500000);
+            Aiuto.CreaFile(Path.Combine(tel, "sdcard", "DCIM", "vacanze al mare.mp4"), 3 * 1048576);
+            Aiuto.CreaFile(Path.Combine(tel, "sdcard", "DCIM", "piccola.jpg"), 1000);
+            Aiuto.CreaFile(Path.Combine(tel, "sdcard", "Download", "manuale.pdf"), 2 * 1048576);
+            Aiuto.CreaFile(Path.Combine(tel, "sdcard", "Android", "data", "com.esempio.app", "cache", "c.bin"), 500000);
             Directory.CreateDirectory(Path.Combine(tel, "app", "com.esempio.app"));
             Directory.CreateDirectory(Path.Combine(tel, "app", "com.esempio.giochi"));
             Directory.CreateDirectory(Path.Combine(tel, "app", "com.android.sistema"));
